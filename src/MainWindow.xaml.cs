@@ -487,7 +487,7 @@ public partial class MainWindow : Window
             do
             {
                 _analyzeAgain = false;
-                List<Recommendation> recs = await new Advisor().AnalyzeAsync(_scan);
+                List<Recommendation> recs = await new Advisor().AnalyzeAsync(_scan, CancellationToken.None);
                 _recs.Clear();
                 foreach (Recommendation r in recs)
                 {
@@ -610,7 +610,7 @@ public partial class MainWindow : Window
                 {
                     // Each clean runs off the UI thread and one at a time, so Status updates in
                     // order and a failure in one does not stop the rest.
-                    outcome = await Task.Run(() => Cleaner.Execute(r));
+                    outcome = await Task.Run(() => Cleaner.Execute(r, CancellationToken.None));
                 }
                 catch (Exception ex)
                 {
@@ -620,7 +620,7 @@ public partial class MainWindow : Window
                 r.Status = outcome.Summary;
                 // Only these three actions count toward the "freed permanently" total; other
                 // actions may report Freed but are not added to it.
-                if (r.Action is CleanAction.MoveToRecycleBin or CleanAction.DeletePaths or CleanAction.EmptyRecycleBin)
+                if (r.Action is CleanAction.DeleteContents or CleanAction.DeletePaths or CleanAction.EmptyRecycleBin)
                     freed += outcome.Freed;
                 // Cleared whether the clean succeeded or not, so a second "Clean selected" never
                 // repeats a pass; a failed item keeps its checkbox only if its Task.Run threw,
@@ -907,7 +907,7 @@ public partial class MainWindow : Window
         GamesSummary.Text = "Looking for installed games…";
         try
         {
-            List<GameItem> games = await GameLibrary.FindAsync();
+            List<GameItem> games = await GameLibrary.FindAsync(CancellationToken.None);
             GamesGrid.ItemsSource = games;
             _gamesLoaded = true;
             long unused = games.Where(g => g.IsUnused).Sum(g => g.Size);
@@ -972,7 +972,7 @@ public partial class MainWindow : Window
         StartupSummary.Text = "Reading startup programs and checking their digital signatures…";
         try
         {
-            List<StartupItem> items = await StartupManager.LoadAsync();
+            List<StartupItem> items = await StartupManager.LoadAsync(CancellationToken.None);
             StartupGrid.ItemsSource = items;
             _startupLoaded = true;
             UpdateStartupSummary();

@@ -356,7 +356,7 @@ ConvertTo-Json -InputObject $list -Depth 4 -Compress";
 
     // ---------- reading the returned JSON, one key at a time ----------
 
-    private static string Str(JsonElement e, string name) =>
+    internal static string Str(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
     /// <summary>
@@ -375,7 +375,7 @@ ConvertTo-Json -InputObject $list -Depth 4 -Compress";
     /// Returns an empty sequence when the key is missing or isn't an array, so callers can chain
     /// LINQ without null checks.
     /// </summary>
-    private static IEnumerable<JsonElement> Arr(JsonElement e, string name) =>
+    internal static IEnumerable<JsonElement> Arr(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array
             ? v.EnumerateArray() : Enumerable.Empty<JsonElement>();
 }

@@ -105,10 +105,10 @@ public static class ThreatExplainer
         var encyclopedia = "https://www.microsoft.com/en-us/wdsi/threats/malware-encyclopedia-description?Name=" + Uri.EscapeDataString(t.Name);
         return new ThreatExplanation(
             Summary: summary,
-            Explanation: string.Join("\n\n", paragraphs),
-            Origins: origins,
-            Action: action,
-            EncyclopediaUrl: encyclopedia);
+            WhatItIs: string.Join("\n\n", paragraphs),
+            WhereFrom: origins,
+            WhatToDo: action,
+            LookupUrl: encyclopedia);
     }
 
     // ------------------------------------------------------------------
