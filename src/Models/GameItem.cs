@@ -105,7 +105,9 @@ public sealed class GameItem
         return m >= 24 ? $"{d / 365.25:0.#} years" : $"{m} months";
     }
 
-    private static readonly Dictionary<int, Brush> Cache = new();
+    // Made on first use in a nested class, so reading a game's play rules never loads WPF.
+    private static Dictionary<int, Brush> Cache => BrushCache.Items;
+    private static class BrushCache { public static readonly Dictionary<int, Brush> Items = new(); }
     private static Brush Frozen(byte r, byte g, byte b)
     {
         // Packs the three bytes into one int, eg (27, 40, 56) gives 0x1B2838, so each colour maps
