@@ -159,8 +159,8 @@ public static class StartupManager
         if (!Path.IsPathRooted(file))
         {
             // A bare name such as "cmd" gets ".exe" appended before the search, so it can match
-            // ScriptHosts.
-            var name = file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? file : file + ".exe";
+            // ScriptHosts. A DLL name handed on by rundll32 is searched for as it stands.
+            var name = file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? file : file + ".exe";
             // The system directory is searched before PATH. Environment variables inside PATH
             // entries are expanded. If nothing exists on disk, the unresolved name is kept.
             var hit = new[] { Environment.SystemDirectory }.Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
@@ -173,9 +173,10 @@ public static class StartupManager
         if (host.Equals("rundll32.exe", StringComparison.OrdinalIgnoreCase))
         {
             // rundll32 arguments look like "path\file.dll,Entry". The part before the first comma
-            // is the payload. If that part is empty, the host itself is kept.
+            // is the payload, and a bare DLL name is resolved like a program name. If that part is
+            // empty, the host itself is kept.
             var dll = expanded.Split(',')[0].Trim().Trim('"');
-            return dll.Length > 0 ? dll : file;
+            return dll.Length > 0 ? ResolveTarget(dll, "") : file;
         }
         // Tokens are either quoted runs or whitespace-separated words. The first rooted path with
         // a script extension is returned, so a relative script name falls back to the host.
@@ -193,6 +194,7 @@ public static class StartupManager
     {
         // Each distinct target is checked once, ignoring case. Targets that are the same path
         // share one result through the dictionary lookup below.
+        LastSignatureError = null;
         var paths = items.Select(i => i.Target).Where(p => p.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (paths.Count == 0) return;
         var ps = $"$paths = ConvertFrom-Json '{PsQuote(JsonSerializer.Serialize(paths))}'\n" +
@@ -205,8 +207,8 @@ public static class StartupManager
                  "ConvertTo-Json -InputObject $out -Compress";
         try
         {
-            // Any failure leaves Signature and Publisher untouched on every item, and Assess then
-            // treats them like an unsigned file.
+            // Any failure but a cancellation, which is passed on, leaves Signature and Publisher
+            // untouched on every item, and Assess then treats them like an unsigned file.
             using var doc = JsonDocument.Parse(await SecurityScanner.RunPowerShellAsync(ps, TimeSpan.FromMinutes(3), ct));
             var sigs = doc.RootElement.EnumerateArray().ToDictionary(e => Str(e, "Path"),
                 e => (Status: Str(e, "Status"), Signer: Str(e, "Signer")), StringComparer.OrdinalIgnoreCase);
@@ -220,7 +222,7 @@ public static class StartupManager
                     item.Publisher = sig.Status == "Valid" ? sig.Signer : "";
                 }
         }
-        catch (Exception ex) { LastSignatureError = ex.Message; }
+        catch (Exception ex) when (!ct.IsCancellationRequested) { LastSignatureError = ex.Message; }
     }
 
     private static void Assess(StartupItem i)

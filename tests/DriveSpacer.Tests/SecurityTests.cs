@@ -131,3 +131,27 @@ public class SecurityTests
         Assert.Empty(SecurityScanner.MatchApp(App("Firefoxy Tools", "Mozilla.Firefoxy"), kev));
     }
 }
+
+[Collection("PATH")]
+public class StartupTests
+{
+    /// <summary>LoadAsync reads the registry, so the target it shows is taken from its own resolver.</summary>
+    private static string ResolveTarget(string file, string args) => (string)typeof(StartupManager)
+        .GetMethod("ResolveTarget", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+        .Invoke(null, [file, args])!;
+
+    [Fact]
+    public void A_rundll32_entry_targets_its_dll_found_on_the_search_path()
+    {
+        using var dir = new TempDir();
+        var dll = dir.File("helper.dll", 1);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir.Path);
+        try
+        {
+            Assert.Equal(dll, ResolveTarget("rundll32.exe", "helper.dll,Start"));
+            Assert.Equal("rundll32.exe", ResolveTarget("rundll32.exe", ""));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+}
