@@ -193,7 +193,8 @@ public partial class MainWindow : Window
         // Everything that would start a second job on _cts is disabled while one runs.
         ScanButton.IsEnabled = ScanFolderButton.IsEnabled = DriveCombo.IsEnabled = FindDupsButton.IsEnabled = !busy;
         CancelButton.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
-        BusyBar.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+        // BusyBar is shared: a security check or Defender scan still running keeps it visible.
+        BusyBar.Visibility = busy || _securityRunning || _scanCts is not null ? Visibility.Visible : Visibility.Collapsed;
         if (busy) _progressTimer.Start(); else _progressTimer.Stop();
     }
 
@@ -643,7 +644,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            BusyBar.Visibility = Visibility.Collapsed;
+            if (_cts is null && !_securityRunning && _scanCts is null) BusyBar.Visibility = Visibility.Collapsed;
         }
         if (treeChanged) RefreshAfterChange();
         // The drive summary is refreshed even when nothing was pruned, because cleaned caches
@@ -1151,9 +1152,9 @@ public partial class MainWindow : Window
         {
             _securityRunning = false;
             SecCheckButton.IsEnabled = true;
-            // Same shared BusyBar rule: a running scan or duplicate search keeps it visible. A
-            // Defender scan running at the same time is not checked here.
-            if (_cts is null) BusyBar.Visibility = Visibility.Collapsed;
+            // Same shared BusyBar rule: a running scan, duplicate search or Defender scan keeps it
+            // visible.
+            if (_cts is null && _scanCts is null) BusyBar.Visibility = Visibility.Collapsed;
         }
 
         List<string> parts = new()
@@ -1315,14 +1316,15 @@ public partial class MainWindow : Window
 
     private async Task RunDefenderScanAsync(ScanKind kind, string? path)
     {
+        // The first scan can start from the map's context menu before the Threats tab was ever
+        // opened; loading the status here makes the Available check below meaningful. The running
+        // check comes after it, so a second request made during the load is refused too.
+        if (_defender is null) await LoadThreatsAsync();
         if (_scanCts is not null)
         {
             StatusText.Text = "A scan is already running. Cancel it first to start another.";
             return;
         }
-        // The first scan can start from the map's context menu before the Threats tab was ever
-        // opened; loading the status here makes the Available check below meaningful.
-        if (_defender is null) await LoadThreatsAsync();
         // Only an explicit Available=false blocks the scan. If status reading failed, _defender is
         // still set with Available=false, so the scan is refused with that error shown.
         if (_defender is { Available: false })
