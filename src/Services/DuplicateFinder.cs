@@ -49,6 +49,7 @@ public sealed class DuplicateFinder
                           select g.ToList()).ToList();
 
             _total = groups.Count;
+            _done = 0;
             var results = new ConcurrentBag<DuplicateGroup>();
 
             try

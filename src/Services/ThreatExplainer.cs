@@ -328,12 +328,12 @@ public static class ThreatExplainer
             // original casing so it is shown to the user as it stands.
             var lower = path.ToLowerInvariant();
             var trimmed = path.TrimStart();
-            // The launcher is taken in order of preference: a quoted first token, else everything
-            // up to and including the first ".exe" (which keeps unquoted paths with spaces
-            // intact), else the first space-separated word.
+            // The launcher is taken in order of preference: a quoted first token, else, when the
+            // first word is a path, everything up to and including the first ".exe" (which keeps
+            // unquoted paths with spaces intact), else the first space-separated word.
             var launcher = trimmed.StartsWith('"')
                 ? trimmed[1..].Split('"')[0]
-                : trimmed.Contains(".exe", StringComparison.OrdinalIgnoreCase)
+                : trimmed.Contains(".exe", StringComparison.OrdinalIgnoreCase) && trimmed.Split(' ')[0].Contains('\\')
                     ? trimmed[..(trimmed.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) + 4)]
                     : trimmed.Split(' ')[0];
             if (launcher.Length > 0)
