@@ -42,6 +42,8 @@ public partial class MainWindow : Window
     private bool _threatsLoading;
     private CancellationTokenSource? _scanCts;
     private DefenderStatus? _defender;
+    /// <summary>BusyBar is shared by the drive scan, duplicate search, security check and Defender scan.</summary>
+    private bool AnyJobRunning => _cts is not null || _securityRunning || _scanCts is not null;
     private readonly ObservableCollection<Recommendation> _recs = new();
     private readonly ObservableCollection<FileRow> _largeFiles = new();
     private readonly ObservableCollection<DuplicateGroup> _dups = new();
@@ -194,7 +196,7 @@ public partial class MainWindow : Window
         ScanButton.IsEnabled = ScanFolderButton.IsEnabled = DriveCombo.IsEnabled = FindDupsButton.IsEnabled = !busy;
         CancelButton.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
         // BusyBar is shared: a security check or Defender scan still running keeps it visible.
-        BusyBar.Visibility = busy || _securityRunning || _scanCts is not null ? Visibility.Visible : Visibility.Collapsed;
+        BusyBar.Visibility = busy || AnyJobRunning ? Visibility.Visible : Visibility.Collapsed;
         if (busy) _progressTimer.Start(); else _progressTimer.Stop();
     }
 
@@ -644,7 +646,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            if (_cts is null && !_securityRunning && _scanCts is null) BusyBar.Visibility = Visibility.Collapsed;
+            if (!AnyJobRunning) BusyBar.Visibility = Visibility.Collapsed;
         }
         if (treeChanged) RefreshAfterChange();
         // The drive summary is refreshed even when nothing was pruned, because cleaned caches
@@ -1154,7 +1156,7 @@ public partial class MainWindow : Window
             SecCheckButton.IsEnabled = true;
             // Same shared BusyBar rule: a running scan, duplicate search or Defender scan keeps it
             // visible.
-            if (_cts is null && _scanCts is null) BusyBar.Visibility = Visibility.Collapsed;
+            if (!AnyJobRunning) BusyBar.Visibility = Visibility.Collapsed;
         }
 
         List<string> parts = new()
@@ -1392,7 +1394,7 @@ public partial class MainWindow : Window
             CancelScanButton.Visibility = Visibility.Collapsed;
             // BusyBar is shared by the drive scan, duplicate search, security check and Defender
             // scan. It is hidden only when none of the others still owns it.
-            if (_cts is null && !_securityRunning) BusyBar.Visibility = Visibility.Collapsed;
+            if (!AnyJobRunning) BusyBar.Visibility = Visibility.Collapsed;
         }
 
         // Protection history and the status are reloaded after every scan, including cancelled and
