@@ -332,15 +332,15 @@ public sealed class TreemapControl : FrameworkElement
             while (end < sized.Length)
             {
                 double s = sum + sized[end];
-                double w2 = Worst(sized[start], sized[end], s, w);
+                double ratio = Worst(sized[start], sized[end], s, w);
                 // A row always takes at least one child; it stops as soon as adding the next one
                 // makes the worst aspect ratio worse.
-                if (end > start && w2 > worst)
+                if (end > start && ratio > worst)
                 {
                     break;
                 }
                 sum = s;
-                worst = w2;
+                worst = ratio;
                 end++;
             }
             if (rest.Width >= rest.Height)

@@ -86,5 +86,5 @@ public sealed class Recommendation : INotifyPropertyChanged
     public string Status { get => _status; set { _status = value; OnChanged(); } }
 
     private static Brush Frozen(byte r, byte g, byte b)
-    { var b2 = new SolidColorBrush(Color.FromRgb(r, g, b)); b2.Freeze(); return b2; }
+    { var brush = new SolidColorBrush(Color.FromRgb(r, g, b)); brush.Freeze(); return brush; }
 }

@@ -27,5 +27,5 @@ internal static class StatusBrushes
         _                    => Neutral,
     };
     private static Brush Frozen(byte r, byte g, byte b)
-    { var b2 = new SolidColorBrush(Color.FromRgb(r, g, b)); b2.Freeze(); return b2; }
+    { var brush = new SolidColorBrush(Color.FromRgb(r, g, b)); brush.Freeze(); return brush; }
 }

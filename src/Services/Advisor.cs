@@ -187,15 +187,15 @@ public sealed class Advisor
 
         // A -2 from Measure is a flag, not a size. It must never be added to bytes, or the total
         // would drop by 2 per locked folder.
-        long bytes = 0; bool access = false;
+        long bytes = 0; bool denied = false;
         foreach (var p in existing)
         {
             long n = Measure(p, minAge);
-            if (n == -2) access = true; else bytes += n;
+            if (n == -2) denied = true; else bytes += n;
         }
         // A category is still shown when it is below the threshold but partly unreadable, so the
         // user learns that elevation could reveal more.
-        if (bytes < MinBytes && !access) return;
+        if (bytes < MinBytes && !denied) return;
 
         // Bytes is -2 only when nothing at all could be read. Otherwise the readable part is
         // shown. Only Safe entries that clear MinBytes start pre-selected, so Review entries and
@@ -203,10 +203,10 @@ public sealed class Advisor
         _out.Add(new Recommendation
         {
             Title = title, Category = category, Safety = safety,
-            Description = description + (access
+            Description = description + (denied
                 ? "\n\nSome of these locations can only be read and cleaned as administrator."
                 : ""),
-            Action = CleanAction.DeleteContents, Bytes = access && bytes == 0 ? -2 : bytes,
+            Action = CleanAction.DeleteContents, Bytes = denied && bytes == 0 ? -2 : bytes,
             Paths = existing, IsSelected = safety == Safety.Safe && bytes >= MinBytes,
             MinAge = minAge,
         });
@@ -491,15 +491,15 @@ public sealed class Advisor
         }.Where(Directory.Exists).ToList();
         if (paths.Count == 0) return;
 
-        long bytes = 0; bool access = false;
+        long bytes = 0; bool denied = false;
         foreach (var p in paths)
         {
             long n = Measure(p);
-            if (n == -2) access = true; else bytes += n;
+            if (n == -2) denied = true; else bytes += n;
         }
         // The bar here is 50 MB, not MinBytes, because launching Disk Cleanup elevated costs the
         // user a UAC prompt.
-        if (bytes < 50 * MB && !access) return;
+        if (bytes < 50 * MB && !denied) return;
 
         // These belong to SYSTEM and Windows Update services — deleting by hand races the
         // services and breaks updates, so Windows Disk Cleanup is run elevated instead.
@@ -516,7 +516,7 @@ public sealed class Advisor
             Action = CleanAction.RunElevated,
             Command = "cleanmgr.exe",
             Arguments = $"/d {_sysDrive[0]}",
-            Bytes = access && bytes == 0 ? -2 : bytes,
+            Bytes = denied && bytes == 0 ? -2 : bytes,
             Paths = paths,
         });
     }
@@ -624,10 +624,10 @@ public sealed class Advisor
 
                 // Once under AppData, every folder is walked without protection checks or
                 // project-folder detection, only to find virtual disks.
-                bool children = inside || child.Name.Equals("AppData", StringComparison.OrdinalIgnoreCase);
-                if (!children && Exclusions.IsProtectedDir(child)) continue;
+                bool underAppData = inside || child.Name.Equals("AppData", StringComparison.OrdinalIgnoreCase);
+                if (!underAppData && Exclusions.IsProtectedDir(child)) continue;
 
-                if (children)
+                if (underAppData)
                 {
                     stack.Push((child, true));
                     continue;

@@ -143,13 +143,13 @@ public sealed class Scanner
             foreach (var s in subdirs) ScanDir(s.di, s.node, depth + 1, ct);
 
         // Finalize: aggregate + sort
-        long sz2 = 0, fc2 = 0;
-        DateTime lw2 = default;
+        long totalSize = 0, totalFiles = 0;
+        DateTime newest = default;
         // Runs only after every subdirectory scan has returned, so each child directory already
         // holds its subtree totals. A folder's time is the newest time of any child, and default
         // when it has no children.
-        foreach (var c in children) { sz2 += c.Size; fc2 += c.FileCount; if (c.LastWriteUtc > lw2) lw2 = c.LastWriteUtc; }
-        node.Size = sz2; node.FileCount = fc2; node.LastWriteUtc = lw2;
+        foreach (var c in children) { totalSize += c.Size; totalFiles += c.FileCount; if (c.LastWriteUtc > newest) newest = c.LastWriteUtc; }
+        node.Size = totalSize; node.FileCount = totalFiles; node.LastWriteUtc = newest;
         // Largest first. The comparer ignores names, so children of equal size may come out in any
         // order.
         children.Sort((a, b) => b.Size.CompareTo(a.Size)); children.TrimExcess();

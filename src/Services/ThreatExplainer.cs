@@ -379,7 +379,7 @@ public static class ThreatExplainer
         // "->" separates an archive or installer from the member inside it; outer is the container
         // on disk and file is the innermost name.
         var outer = item.Split("->")[0].Trim();
-        var lower2 = item.ToLowerInvariant();
+        var lowerItem = item.ToLowerInvariant();
         var file = Path.GetFileName(item.Split("->").Last().Trim()).ToLowerInvariant();
 
         if (item.Contains("->"))
@@ -387,43 +387,43 @@ public static class ThreatExplainer
 
         // '&&' binds tighter than '||', so the "olk" test needs inetcache as well, while the other
         // three folders match on their own.
-        if (lower2.Contains("\\content.outlook\\") || lower2.Contains("\\olk") && lower2.Contains("\\inetcache\\") || lower2.Contains("\\outlook\\") || lower2.Contains("\\thunderbird\\"))
+        if (lowerItem.Contains("\\content.outlook\\") || lowerItem.Contains("\\olk") && lowerItem.Contains("\\inetcache\\") || lowerItem.Contains("\\outlook\\") || lowerItem.Contains("\\thunderbird\\"))
             yield return "It's in your email program's attachments folder, so it most likely arrived as an email attachment.";
-        else if (lower2.Contains("\\telegram desktop\\"))
+        else if (lowerItem.Contains("\\telegram desktop\\"))
             yield return "It's in the Telegram downloads folder, so it was received in a Telegram chat or channel.";
-        else if (lower2.Contains("\\whatsapp"))
+        else if (lowerItem.Contains("\\whatsapp"))
             yield return "It came through WhatsApp.";
-        else if (lower2.Contains("\\discord\\") || lower2.Contains("cdn.discordapp"))
+        else if (lowerItem.Contains("\\discord\\") || lowerItem.Contains("cdn.discordapp"))
             yield return "It came through Discord.";
-        else if (lower2.Contains("\\downloads\\"))
+        else if (lowerItem.Contains("\\downloads\\"))
             yield return "It's in your Downloads folder, so it was downloaded from the internet, usually with a web browser.";
 
         // Extension and cache clues are a separate chain from the messenger and download clues, so
         // one path can yield one of each.
-        if (lower2.Contains("\\extensions\\") && (lower2.Contains("\\chrome\\") || lower2.Contains("\\edge\\") || lower2.Contains("\\brave") || lower2.Contains("\\opera")))
+        if (lowerItem.Contains("\\extensions\\") && (lowerItem.Contains("\\chrome\\") || lowerItem.Contains("\\edge\\") || lowerItem.Contains("\\brave") || lowerItem.Contains("\\opera")))
             yield return "It's inside a browser extension, so a browser add-on you installed (or that was installed for you) is the source.";
-        else if (lower2.Contains("\\inetcache\\") || (lower2.Contains("\\cache\\") && (lower2.Contains("\\chrome\\") || lower2.Contains("\\edge\\") || lower2.Contains("\\firefox\\") || lower2.Contains("\\mozilla\\"))))
+        else if (lowerItem.Contains("\\inetcache\\") || (lowerItem.Contains("\\cache\\") && (lowerItem.Contains("\\chrome\\") || lowerItem.Contains("\\edge\\") || lowerItem.Contains("\\firefox\\") || lowerItem.Contains("\\mozilla\\"))))
             yield return "It's in your browser's cache, meaning a website you visited (or an ad on it) delivered it. Being in the cache doesn't mean it ran.";
 
-        if (lower2.Contains("\\appdata\\local\\temp\\") || lower2.Contains("\\windows\\temp\\"))
+        if (lowerItem.Contains("\\appdata\\local\\temp\\") || lowerItem.Contains("\\windows\\temp\\"))
             yield return "It was in a temporary folder, where installers unpack their files and where archives are extracted when you open a file directly from a ZIP. Check what you installed or opened around the detection time.";
 
-        if (lower2.Contains("\\start menu\\programs\\startup\\"))
+        if (lowerItem.Contains("\\start menu\\programs\\startup\\"))
             yield return "It was in your Startup folder, so it was set to run every time you sign in.";
 
-        if (lower2.Contains("\\steamapps\\") || lower2.Contains("\\epic games\\") || lower2.Contains("\\riot games\\") || lower2.Contains("\\mods\\") || lower2.Contains("\\curseforge\\") || lower2.Contains("\\.minecraft\\"))
+        if (lowerItem.Contains("\\steamapps\\") || lowerItem.Contains("\\epic games\\") || lowerItem.Contains("\\riot games\\") || lowerItem.Contains("\\mods\\") || lowerItem.Contains("\\curseforge\\") || lowerItem.Contains("\\.minecraft\\"))
             yield return "It's in a game folder, so it most likely came with a game mod, cheat, trainer or unofficial game file.";
 
-        if (lower2.Contains("\\utorrent") || lower2.Contains("\\bittorrent") || lower2.Contains("\\qbittorrent") || file.EndsWith(".torrent"))
+        if (lowerItem.Contains("\\utorrent") || lowerItem.Contains("\\bittorrent") || lowerItem.Contains("\\qbittorrent") || file.EndsWith(".torrent"))
             yield return "It's linked to a torrent download.";
 
-        if (lower2.Contains("\\onedrive") || lower2.Contains("\\dropbox\\") || lower2.Contains("\\google drive\\"))
+        if (lowerItem.Contains("\\onedrive") || lowerItem.Contains("\\dropbox\\") || lowerItem.Contains("\\google drive\\"))
             yield return "It's in a cloud-synced folder, so it may have been added from another device or shared with you.";
 
-        if (lower2.Contains("\\$recycle.bin\\"))
+        if (lowerItem.Contains("\\$recycle.bin\\"))
             yield return "It was in the Recycle Bin — something you'd already deleted.";
 
-        if (lower2.Contains("\\windows\\system32\\") || lower2.Contains("\\windows\\syswow64\\"))
+        if (lowerItem.Contains("\\windows\\system32\\") || lowerItem.Contains("\\windows\\syswow64\\"))
             yield return "It was inside the Windows system folder, which takes administrator rights to write to. Something you ran with admin permission put it there.";
 
         // The first name in the archive chain (outermost first) that contains a piracy word is
