@@ -23,6 +23,8 @@ public partial class MainWindow : Window
     private const int LargeFileRows = 1000;
     /// <summary>The most groups drawn for duplicates.</summary>
     private const int MaxDuplicateGroups = 500;
+    /// <summary>The most extensions drawn in the file-types table.</summary>
+    private const int MaxFileTypeRows = 500;
 
     private Scanner? _scanner;
     private DuplicateFinder? _dupFinder;
@@ -40,10 +42,10 @@ public partial class MainWindow : Window
     private bool _securityRunning;
     private bool _threatsLoaded;
     private bool _threatsLoading;
-    private CancellationTokenSource? _scanCts;
+    private CancellationTokenSource? _defenderScanCts;
     private DefenderStatus? _defender;
     /// <summary>BusyBar is shared by the drive scan, duplicate search, security check and Defender scan.</summary>
-    private bool AnyJobRunning => _cts is not null || _securityRunning || _scanCts is not null;
+    private bool AnyJobRunning => _cts is not null || _securityRunning || _defenderScanCts is not null;
     private readonly ObservableCollection<Recommendation> _recs = new();
     private readonly ObservableCollection<FileRow> _largeFiles = new();
     private readonly ObservableCollection<DuplicateGroup> _dups = new();
@@ -454,7 +456,7 @@ public partial class MainWindow : Window
         // At least 1 byte, so the percentages stay defined when every file is empty or the scan
         // has none.
         double total = Math.Max(1L, result.Extensions.Sum(x => x.Bytes));
-        ExtGrid.ItemsSource = result.Extensions.Take(MaxDuplicateGroups).Select(x =>
+        ExtGrid.ItemsSource = result.Extensions.Take(MaxFileTypeRows).Select(x =>
         {
             FileCategory cat = FileCategories.OfExtension(x.Extension);
             return new ExtRow(x.Extension, FileCategories.NameOf(cat), FileCategories.BrushOf(cat), x.Bytes, x.Count, 100.0 * x.Bytes / total);
@@ -1230,7 +1232,7 @@ public partial class MainWindow : Window
             // While a Defender scan runs its timer rewrites DefenderSummary every second; writing
             // the status line now would be overwritten at once, and the scan's own reload at the
             // end shows it.
-            if (_scanCts is null) ShowDefenderStatus(); // a running scan owns the summary line
+            if (_defenderScanCts is null) ShowDefenderStatus(); // a running scan owns the summary line
 
             try
             {
@@ -1314,7 +1316,7 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog(this) == true) await RunDefenderScanAsync(ScanKind.Custom, dialog.FolderName);
     }
 
-    private void CancelScan_Click(object sender, RoutedEventArgs e) => _scanCts?.Cancel();
+    private void CancelScan_Click(object sender, RoutedEventArgs e) => _defenderScanCts?.Cancel();
 
     private async Task RunDefenderScanAsync(ScanKind kind, string? path)
     {
@@ -1322,7 +1324,7 @@ public partial class MainWindow : Window
         // opened; loading the status here makes the Available check below meaningful. The running
         // check comes after it, so a second request made during the load is refused too.
         if (_defender is null) await LoadThreatsAsync();
-        if (_scanCts is not null)
+        if (_defenderScanCts is not null)
         {
             StatusText.Text = "A scan is already running. Cancel it first to start another.";
             return;
@@ -1340,7 +1342,7 @@ public partial class MainWindow : Window
             ScanKind.Full => "Full scan",
             _ => "Scan of " + path,
         };
-        _scanCts = new CancellationTokenSource();
+        _defenderScanCts = new CancellationTokenSource();
         QuickScanButton.IsEnabled = FullScanButton.IsEnabled = FolderScanButton.IsEnabled = UpdateSigButton.IsEnabled = false;
         CancelScanButton.Visibility = Visibility.Visible;
         BusyBar.Visibility = Visibility.Visible;
@@ -1362,7 +1364,7 @@ public partial class MainWindow : Window
         string result;
         try
         {
-            ScanOutcome outcome = await DefenderService.ScanAsync(kind, path, _scanCts.Token);
+            ScanOutcome outcome = await DefenderService.ScanAsync(kind, path, _defenderScanCts.Token);
             TimeSpan took = DateTime.Now - started;
             // Under one minute only seconds are shown. Example: 95 seconds gives "1 min 35 s", 40
             // seconds gives "40 s".
@@ -1389,8 +1391,8 @@ public partial class MainWindow : Window
         finally
         {
             timer.Stop();
-            _scanCts.Dispose();
-            _scanCts = null;
+            _defenderScanCts.Dispose();
+            _defenderScanCts = null;
             CancelScanButton.Visibility = Visibility.Collapsed;
             // BusyBar is shared by the drive scan, duplicate search, security check and Defender
             // scan. It is hidden only when none of the others still owns it.
