@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using DriveSpacer.Models;
 
 namespace DriveSpacer.Services;
