@@ -94,7 +94,7 @@ public sealed class DuplicateFinder
                 // If the identity query fails, the file is still hashed, so a hard link can then
                 // be reported as a duplicate.
                 if (Native.GetFileInformationByHandle(fs.SafeFileHandle, out var info) &&
-                    !seenFiles.Add(((uint)info.VolumeSerialNumber, ((ulong)info.FileIndexHigh << 32) | info.FileIndexLow)))
+                    !seenFiles.Add((info.VolumeSerialNumber, ((ulong)info.FileIndexHigh << 32) | info.FileIndexLow)))
                     continue;
                 // The head is hashed from the same open stream, so the file is opened only once
                 // for both the identity check and the head hash.

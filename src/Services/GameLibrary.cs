@@ -306,7 +306,7 @@ public static class GameLibrary
             }
             if (!string.IsNullOrWhiteSpace(g.UninstallCommand))
             {
-                var (file, args) = SplitCommand(g.UninstallCommand!);
+                var (file, args) = SplitCommand(g.UninstallCommand);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args)
                     { UseShellExecute = true });
                 return true;
